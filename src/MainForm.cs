@@ -10,6 +10,7 @@ using Draveno.Cyrovel.Websbor.OfflineApplication.Business.Data;
 using NHibernate;
 using NHibernate.Cfg;
 using Version = Draveno.Cyrovel.Websbor.OfflineApplication.Business.Business.Version;
+using Environment = System.Environment;
 
 namespace OfflineApplication.DbCreatorApp
 {
