@@ -32,7 +32,7 @@ namespace DbCreatorApp.Tests
 
         [Theory]
         [InlineData(0, 39)]
-        public void CreateThenUpdateFromAnOlderVersion(int type, int latestDbVersion)
+        public void CreateUpdateFromAnOlderVersionAndCreateAgain(int type, int latestDbVersion)
         {
             using (var window = new Window())
             {
@@ -44,6 +44,7 @@ namespace DbCreatorApp.Tests
                 string box = Assert.Single(window.Click("_updateButton_Click"));
                 Assert.StartsWith("Обновление БД: БД обновлена до версии №" + latestDbVersion + " ", box);
                 Assert.Equal(latestDbVersion, Assert.Single(LatestVersions(window)).DbVersion);
+                Assert.Equal(Created, window.Click("_createButton_Click").Last());
             }
         }
 

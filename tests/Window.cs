@@ -53,7 +53,16 @@ namespace DbCreatorApp.Tests
 
         private void Answer(List<string> boxes, HashSet<Form> answered)
         {
-            foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != _form && answered.Add(form)).ToList())
+            Form[] forms;
+            try
+            {
+                forms = Application.OpenForms.Cast<Form>().ToArray();
+            }
+            catch (InvalidOperationException)
+            {
+                return; // A box opened or closed meanwhile: the next tick looks again.
+            }
+            foreach (Form box in forms.Where(form => form != _form && answered.Add(form)))
             {
                 string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
                 boxes.Add(box.Text + ": " + text);

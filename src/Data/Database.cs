@@ -1,5 +1,6 @@
 using System.Data.Common;
 using Draveno.Cyrovel.Websbor.OfflineApplication.Business.Data;
+using FirebirdSql.Data.FirebirdClient;
 using NHibernate.Cfg;
 using NHibernate.Connection;
 using NHibernate.Tool.hbm2ddl;
@@ -28,9 +29,12 @@ namespace OfflineApplication.Business.Data
         /// Drops the tables and sequences that the mapping describes, so that the create scripts
         /// can build them again. The connection is opened here rather than by SchemaExport, so a
         /// provider's own error (such as a missing Firebird file) reaches the caller unwrapped.
+        /// Firebird's pooled connections are closed first: an idle one may still hold a statement
+        /// on a table, and Firebird refuses to drop a table in use.
         /// </summary>
         public void RecreateDatabase()
         {
+            FbConnection.ClearAllPools();
             Configuration configuration = _dbInitializer.Configure();
             using (IConnectionProvider provider = ConnectionProviderFactory.NewConnectionProvider(configuration.Properties))
             using (DbConnection connection = provider.GetConnection())
