@@ -18,3 +18,10 @@ if ! pgrep -x fbguard >/dev/null; then
     sleep 2
 fi
 [ -f $db ] || echo "create database 'localhost:OfflineDb' user 'SYSDBA' password 'masterkey' default character set WIN1251;" | isql-fb -q
+if ! pgrep -f SqlServerStandIn.dll >/dev/null; then
+    dotnet build -v q -nologo stubs/SqlServerStandIn >/dev/null
+    mkdir -p /var/lib/sqlserver-standin
+    nohup dotnet stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll /var/lib/sqlserver-standin \
+        >/var/log/sqlserver-standin.log 2>&1 &
+    for i in $(seq 50); do (: </dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
+fi

@@ -32,6 +32,7 @@ namespace DbCreatorApp.Tests
 
         [Theory]
         [InlineData(0, 39)]
+        [InlineData(1, 8)]
         public void CreateUpdateFromAnOlderVersionAndCreateAgain(int type, int latestDbVersion)
         {
             using (var window = new Window())
@@ -75,6 +76,7 @@ namespace DbCreatorApp.Tests
 
         [Theory]
         [InlineData(0, "Обновление БД: Обновление не выполнено - в БД не задана версия")]
+        [InlineData(1, "Обновление БД: Ошибка при обновлении структуры БД")]
         public void UpdateWithoutAVersionTableStops(int type, string expected)
         {
             using (var window = new Window())
