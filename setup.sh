@@ -5,6 +5,7 @@
 set -e
 cd "$(dirname "$0")"
 export DEBIAN_FRONTEND=noninteractive
+wait_for_port() { for i in $(seq 100); do (: </dev/tcp/127.0.0.1/$1) 2>/dev/null && return; sleep 0.2; done; }
 if ! command -v mono >/dev/null || ! command -v isql-fb >/dev/null || ! command -v xvfb-run >/dev/null; then
     apt-get update -qq
     apt-get install -y -qq mono-complete xvfb xauth firebird3.0-server >/dev/null
@@ -15,7 +16,7 @@ grep -q '^OfflineDb' $conf || echo "OfflineDb = $db" >> $conf
 if ! pgrep -x fbguard >/dev/null; then
     echo "create or alter user SYSDBA password 'masterkey';" | isql-fb -q -user SYSDBA /var/lib/firebird/3.0/system/security3.fdb
     /usr/sbin/fbguard -daemon -forever
-    sleep 2
+    wait_for_port 3050
 fi
 [ -f $db ] || echo "create database 'localhost:OfflineDb' user 'SYSDBA' password 'masterkey' default character set WIN1251;" | isql-fb -q
 if ! pgrep -f SqlServerStandIn.dll >/dev/null; then
@@ -23,5 +24,5 @@ if ! pgrep -f SqlServerStandIn.dll >/dev/null; then
     mkdir -p /var/lib/sqlserver-standin
     nohup dotnet stubs/SqlServerStandIn/bin/Debug/net10.0/SqlServerStandIn.dll /var/lib/sqlserver-standin \
         >/var/log/sqlserver-standin.log 2>&1 &
-    for i in $(seq 50); do (: </dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
+    wait_for_port 1433
 fi
