@@ -211,6 +211,7 @@ namespace OfflineApplication.DbCreatorApp
                 DataBaseInitializer baseInitializer;
                 int lastDbVersion = 0;
                 string deviceVersionTableName;
+                string tablesQuery;
                 if (providerType == typeof (FbNetworkInitializer))
                 {
                     baseInitializer = new FbNetworkInitializer(connectionString, false);
@@ -220,6 +221,7 @@ namespace OfflineApplication.DbCreatorApp
                     // Despite the name this holds a query. Here a row comes back only when a
                     // VERSION table exists.
                     deviceVersionTableName = "SELECT 1 FROM rdb$relations WHERE rdb$relation_name = 'VERSION'";
+                    tablesQuery = "SELECT 1 FROM rdb$relations WHERE rdb$system_flag = 0 AND rdb$view_blr IS NULL";
                 }
                 else
                 {
@@ -228,6 +230,7 @@ namespace OfflineApplication.DbCreatorApp
                     // This query reads the rows of dbo.VERSION. An empty table also counts as "no
                     // version" and stops the update.
                     deviceVersionTableName = "SELECT * FROM [dbo].[VERSION]";
+                    tablesQuery = "SELECT 1 FROM sys.tables";
                 }
 
                 Configuration configuration = baseInitializer.Configure();
@@ -240,7 +243,7 @@ namespace OfflineApplication.DbCreatorApp
                 using (ISession session = sessionFactory.OpenSession())
                 {
                     // Если в БД нет таблиц выходим с сообщением о том, что структуру БД нужно сначала создать
-                    if (sessionFactory.GetAllClassMetadata().Count == 0)
+                    if (session.CreateSQLQuery(tablesQuery).List().Count == 0)
                     {
                         MessageBox.Show("Обновление не выполнено - в БД не определена структура данных, необходимо создать структуру БД.", "Обновление БД", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;

@@ -75,16 +75,17 @@ namespace DbCreatorApp.Tests
         }
 
         [Theory]
-        [InlineData(0, "Обновление БД: Обновление не выполнено - в БД не задана версия")]
-        [InlineData(1, "Обновление БД: Ошибка при обновлении структуры БД")]
-        public void UpdateWithoutAVersionTableStops(int type, string expected)
+        [InlineData(0)]
+        [InlineData(1)]
+        public void UpdateOnAnEmptyDatabaseAsksToCreateTheStructure(int type)
         {
             using (var window = new Window())
             {
                 window.PickType(type);
                 Database.SetDbInitializer(Initializer(window));
                 Database.Instance.RecreateDatabase();
-                Assert.StartsWith(expected, Assert.Single(window.Click("_updateButton_Click")));
+                Assert.StartsWith("Обновление БД: Обновление не выполнено - в БД не определена структура данных",
+                                  Assert.Single(window.Click("_updateButton_Click")));
             }
         }
 

@@ -238,6 +238,7 @@ namespace SqlServerStandIn
         {
             sql = Regex.Replace(sql, @"^\s*if\s+exists\s*\(.*\)\s*drop\s+table\s+(\S+)", "DROP TABLE IF EXISTS $1", RegexOptions.IgnoreCase | RegexOptions.Singleline);
             sql = Regex.Replace(sql, @"\bIDENTITY\s*\(\s*1\s*,\s*1\s*\)", "", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bsys\.tables\b", "(SELECT name FROM dbo.sqlite_master WHERE type = 'table')", RegexOptions.IgnoreCase);
             return Regex.Replace(sql, @"\bSCOPE_IDENTITY\s*\(\s*\)", "last_insert_rowid()", RegexOptions.IgnoreCase);
         }
 
