@@ -210,7 +210,7 @@ namespace OfflineApplication.DbCreatorApp
 
                 DataBaseInitializer baseInitializer;
                 int lastDbVersion = 0;
-                string deviceVersionTableName;
+                string versionQuery;
                 string tablesQuery;
                 if (providerType == typeof (FbNetworkInitializer))
                 {
@@ -218,9 +218,8 @@ namespace OfflineApplication.DbCreatorApp
                     // The target schema version for each provider. It is compared with the stored
                     // DbVersion and written back after a successful upgrade.
                     lastDbVersion = 39;
-                    // Despite the name this holds a query. Here a row comes back only when a
-                    // VERSION table exists.
-                    deviceVersionTableName = "SELECT 1 FROM rdb$relations WHERE rdb$relation_name = 'VERSION'";
+                    // A row comes back only when a VERSION table exists.
+                    versionQuery = "SELECT 1 FROM rdb$relations WHERE rdb$relation_name = 'VERSION'";
                     tablesQuery = "SELECT 1 FROM rdb$relations WHERE rdb$system_flag = 0 AND rdb$view_blr IS NULL";
                 }
                 else
@@ -229,7 +228,7 @@ namespace OfflineApplication.DbCreatorApp
                     lastDbVersion = 8;
                     // This query reads the rows of dbo.VERSION. An empty table also counts as "no
                     // version" and stops the update.
-                    deviceVersionTableName = "SELECT * FROM [dbo].[VERSION]";
+                    versionQuery = "SELECT * FROM [dbo].[VERSION]";
                     tablesQuery = "SELECT 1 FROM sys.tables";
                 }
 
@@ -251,7 +250,7 @@ namespace OfflineApplication.DbCreatorApp
 
                     // Если таблицы версии нет, то выходим с сообщением о том, что структуру БД нужно сначала создать
                     // т.к. работаем в обход ORM, нужно учесть, что для МС-СКЛ Independence Server необходимо создавать табоицы не в дефолтной, а dbo схеме БД
-                    if (session.CreateSQLQuery(deviceVersionTableName).List().Count == 0)
+                    if (session.CreateSQLQuery(versionQuery).List().Count == 0)
                     {
                         MessageBox.Show("Обновление не выполнено - в БД не задана версия, необходимо создать структуру БД.", "Обновление БД", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         return;
