@@ -65,10 +65,7 @@ namespace OfflineApplication.DbCreatorApp
             return true;
         }
 
-        /// <summary>
-        /// Despite the name, passing false disables the inputs and passing true enables them again.
-        /// </summary>
-        private void LockControls(bool enabled)
+        private void EnableControls(bool enabled)
         {
             _connectionStringTextBox.Enabled = enabled;
             _createButton.Enabled = enabled;
@@ -93,7 +90,7 @@ namespace OfflineApplication.DbCreatorApp
                     return;
                 }
 
-                LockControls(false);
+                EnableControls(false);
 
                 // Indexes 0 and 1 follow the combo box item order, Firebird then Microsoft SQL.
                 // Reordering the items would swap the providers.
@@ -116,7 +113,7 @@ namespace OfflineApplication.DbCreatorApp
                 return;
             }
 
-            LockControls(false);
+            EnableControls(false);
 
             if (_dbTypeComboBox.SelectedIndex == 0)
             {
@@ -131,7 +128,7 @@ namespace OfflineApplication.DbCreatorApp
 
         private void dbBuilder_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            LockControls(true);
+            EnableControls(true);
         }
 
         /// <summary>
