@@ -230,10 +230,9 @@ namespace OfflineApplication.DbCreatorApp
                 }
 
                 Configuration configuration = baseInitializer.Configure();
-                Assembly curAssembly = Assembly.GetExecutingAssembly();
                 // Major, Minor and Build of this assembly must match the stored Major, Minor and
                 // Update.
-                System.Version version = curAssembly.GetName().Version;
+                System.Version version = Assembly.GetExecutingAssembly().GetName().Version;
 
                 using (ISessionFactory sessionFactory = configuration.BuildSessionFactory())
                 using (ISession session = sessionFactory.OpenSession())
